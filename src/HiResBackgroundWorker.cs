@@ -324,6 +324,7 @@ namespace JalteNor
 						if (firstProgress)	lastHiResEventArgs.InitHiResTimer();
 
 						base.ReportProgress(progressPercentage, userData);
+						hasReportedProgress	= true;
 						// While paused, later posts carry a fresh copy flagged WillPause, so the
 						// UI can tell pause reports from normal ones.
 						if (CanContinuePaused)

@@ -18,6 +18,24 @@ namespace JalteNor
 		DataTable			toBeUpdated	= new DataTable();
 
 		/// <summary>
+		/// One menu item for each command that workerControl dispatches on, the item's text being
+		/// the command.
+		/// </summary>
+		public HiResExamples()
+		{
+			MenuStrip	menu	= new MenuStrip();
+
+			menu.LayoutStyle	= ToolStripLayoutStyle.Flow;
+			foreach (string command in new string[] { "Start", "Pause", "Resume", "Stop", "Reporting On", "Reporting Off", "Toggle Reporting",
+				"Status Short", "Status Medium", "Status Long", "Status Multiline" })
+				menu.Items.Add(new ToolStripMenuItem(command, null, new EventHandler(workerControl)));
+
+			this.Text		= Application.ProductName;
+			this.MainMenuStrip	= menu;
+			this.Controls.Add(menu);
+		}
+
+		/// <summary>
 		/// Closing waits until the worker can no longer continue. Disposing while DoWork is still
 		/// looping could leave completion or progress posts aimed at a closed form.
 		/// </summary>

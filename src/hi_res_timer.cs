@@ -341,9 +341,10 @@ namespace JalteNor
 	
 		public int IncrementCycle()
 		{
-			// The resume state takes effect on the first increment after construction. The
-			// averages then start excluding the items before the resume point.
-			this.isResume = willResume; // next time clears willResume
+			// The resume state takes effect on the first increment after construction and holds
+			// for the run. The averages then start excluding the items before the resume point.
+			if (willResume) this.isResume = true;
+			this.willResume = false;
 			this.UpdateCycleStats(++cycleCount);
 			if (this.isPaused) this.wasPaused = true;
 			return this.Percentage;
@@ -842,6 +843,8 @@ namespace JalteNor
 
 	public enum WorkerEvent
 	{
-		FirstProgress = -1, None = 0, DoWork = 1, ProgressChanged = 2, Paused = 3, Cancelled = 4, Error = 5, RunWorkerCompleted = 6
+		// Undefined is None, a worker's last event before any run. The events that end a run come last,
+		// from RunWorkerCompleted on, since HiResBackgroundWorker.CanStart compares by this order.
+		FirstProgress = -1, Undefined = 0, None = 0, DoWork = 1, ProgressChanged = 2, Paused = 3, WillPause = 4, RunWorkerCompleted = 5, Cancelled = 6, Error = 7
 	}
 }
