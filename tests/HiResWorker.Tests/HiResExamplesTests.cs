@@ -90,7 +90,7 @@ namespace JalteNor.Tests
 				if (found >= 0)	return found;
 				Thread.Sleep(50);
 			}
-			Assert.True(false, "no line printed that starts with: " + start);
+			Assert.Fail("no line printed that starts with: " + start);
 			return -1;
 		}
 
@@ -210,7 +210,7 @@ namespace JalteNor.Tests
 				if (text != null)	return text;
 				Thread.Sleep(50);
 			}
-			Assert.True(false, command + " opened no message box");
+			Assert.Fail(command + " opened no message box");
 			return null;
 		}
 
