@@ -12,9 +12,9 @@ using Xunit;
 namespace JalteNor.Tests
 {
 	/// <summary>
-	/// The example window as the program runs it, on a UI thread of its own, driven through its menu
-	/// items. Its Debug.Print lines are read through a trace listener. The tests of this class run
-	/// one at a time, and no other test makes controls.
+	/// The example window as the program runs it, in Application.Run on the UI thread these tests
+	/// share, driven through its menu items. Its Debug.Print lines are read through a trace listener.
+	/// The tests of this class run one at a time, and no other test makes controls.
 	/// </summary>
 	public class HiResExamplesTests : IDisposable
 	{
