@@ -216,10 +216,10 @@ namespace JalteNor
 				// The argument is merged into the accumulated state before the thread starts.
 				// DoWork still receives the caller's own object, not the merged one.
 				ProcessDoWorkEventArgs(new DoWorkEventArgs(argument));
-				base.RunWorkerAsync(argument);
-				// Cleared after the run is queued. A stale true would otherwise make IsCompleted
-				// report an old run as done.
+				// Cleared before the run is queued, so a run that completes at once keeps its
+				// true. A stale true would otherwise make IsCompleted report an old run as done.
 				isCompleted		= false;
+				base.RunWorkerAsync(argument);
 			}
 		}
 
@@ -374,7 +374,7 @@ namespace JalteNor
 				// Resume has already cleared the request, but the copy DoWork sent still says
 				// WillPause. It is reset here so the posted state shows the cycle leaving the
 				// pause.
-				if (pauseRequested)	lastHiResEventArgs.WillPause	= false; // cheat - due to synchronous execution, it doesn't know you know you are coming out
+				if (!pauseRequested)	lastHiResEventArgs.WillPause	= false; // cheat - due to synchronous execution, it doesn't know you know you are coming out
 
 				// Listeners receive a snapshot of the merged state, not the caller's object.
 				userState	= HiResEventArgs.CopyOfHiResEventArgs(lastHiResEventArgs);

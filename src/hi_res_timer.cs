@@ -172,9 +172,9 @@ namespace JalteNor
 				if (isPerfCounterSupported) QueryPerformanceCounter(ref nCurrent);
 				// Counts are scaled to tenths of a millisecond. At a frequency of 3,000,000, a
 				// count of 6,000,000 becomes 6,000,000 * 10000 / 3,000,000 = 20000, which is two
-				// seconds. The multiply happens before the divide, so very large raw counts can
-				// overflow a long.
-				nCurrent = nCurrent * 10000 / this.Frequency;	// tenths of a millisecond
+				// seconds. Whole seconds and the remainder are scaled apart, so a large raw count
+				// from a fast counter does not overflow a long.
+				nCurrent = nCurrent / this.Frequency * 10000 + nCurrent % this.Frequency * 10000 / this.Frequency;	// tenths of a millisecond
 				return nCurrent;
 			}
 		}
@@ -587,7 +587,7 @@ namespace JalteNor
 					if (total < SECOND_TICKS) 
 					{
 						timeString += (isSecDec && isHii ? "00" : "0")
-						+ SECS;
+						+ (isHii ? "" : SECS);
 						return timeString;
 					}
 					isSecDec = true;

@@ -127,16 +127,15 @@ namespace JalteNor.Tests
 		{
 			WorkerRun	run	= new WorkerRun(true);
 			run.Total			= 100000;
-			run.ReportRate			= TimeSpan.FromMilliseconds(50);
+			run.ReportRate			= TimeSpan.Zero;
 			run.Worker.PauseReportRate	= TimeSpan.FromMilliseconds(100);
+			run.OnCycle			= (worker, args) => { if (args.CycleCount == 5) worker.Pause(); };
 			run.Start();
-			run.WaitFor(() => run.Worker.StatusCycleCount > 5);
 
-			run.Worker.Pause();
 			run.WaitFor(() => run.ProgressSoFar().FindAll(p => p.LastEvent == WorkerEvent.WillPause).Count >= 2);
 			long		pausedAt	= run.Worker.StatusCycleCount;
-			HiResEventArgs	paused		= run.ProgressSoFar().FindLast(p => p.LastEvent == WorkerEvent.WillPause);
-			Assert.StartsWith("Paused at " + pausedAt + " of 100000", paused.CycleStatus(true));
+			// Every report of the paused cycle shows the pause, the one that entered it too.
+			Assert.All(run.ProgressSoFar().FindAll(p => p.CycleCount == pausedAt), p => Assert.StartsWith("Paused at " + pausedAt + " of 100000", p.CycleStatus(true)));
 			Assert.True(run.Worker.IsPaused);
 			Thread.Sleep(300);
 			Assert.Equal(pausedAt, run.Worker.StatusCycleCount);

@@ -34,7 +34,9 @@ namespace JalteNor.Tests
 			Assert.InRange(args.RunningTimeSpan.TotalMilliseconds, 35, 5000);
 			Assert.InRange(args.CycleAvgTimeSpan.TotalMilliseconds, 9, 1000);
 			Assert.InRange(args.CycleLastTimeSpan.TotalMilliseconds, 9, 1000);
-			Assert.True(args.TotalTimeSpan >= args.RunningTimeSpan && args.LifeTimeSpan >= args.TotalTimeSpan);
+			// The total is read once, before the lifetime: each later read counts on.
+			TimeSpan	total	= args.TotalTimeSpan;
+			Assert.True(total >= args.RunningTimeSpan && args.LifeTimeSpan >= total);
 			Assert.EndsWith("ms", args.RunningTime);
 			Assert.EndsWith("ms", args.CycleAvgTime);
 		}
