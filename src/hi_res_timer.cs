@@ -5,10 +5,10 @@ namespace JalteNor
 {
 	public class HiResTimer : EventArgs
 	{
-		[DllImport("kernel32.dll", EntryPoint="QueryPerformanceCounter")]
+		[DllImport(lib, EntryPoint="QueryPerformanceCounter")]
 		private static extern int QueryPerformanceCounter (ref long count);
 			
-		[DllImport("kernel32.dll", EntryPoint="QueryPerformanceFrequency")]
+		[DllImport(lib, EntryPoint="QueryPerformanceFrequency")]
 		private static extern int QueryPerformanceFrequency (ref long frequency);
 		
 		
@@ -378,7 +378,7 @@ namespace JalteNor
 			if (this.totalCount > 0) 
 			{
 				// The percentage is truncated and clamped to 0–100. For example, 7 of 9 gives 77.
-				percentage = (int)((double)cycleCount/((double)this.totalCount) * 100);
+				percentage = (int)((double)cycleCount/this.totalCount * 100);
 				if (percentage > 100) percentage = 100;
 				else if (percentage < 0) percentage = 0;
 			}
@@ -534,7 +534,7 @@ namespace JalteNor
 			lock (this)
 			{
 				// Ticks are tenths of a millisecond.
-				if (elapsed10thMilliSecTicks < (isPerfCounterSupported ? 1 : MILLISEC_TICKS))
+				if (elapsed10thMilliSecTicks < (isPerfCounterSupported ? MILLI10TH_TICKS : MILLISEC_TICKS))
 					return (isPerfCounterSupported ? "< 0.1ms" : "< 1ms") + (elapsed10thMilliSecTicks <= 0 ? " - ∞" : ""); // no negatives allowed, ignore.
 			
 				double total = elapsed10thMilliSecTicks;  // use doubles for the division operation
@@ -602,7 +602,7 @@ namespace JalteNor
 					// Fractional seconds are shown only when fullDecimalsIfSecs is set and no
 					// larger unit came first. Otherwise the value ends here with "s", or with
 					// nothing when hours are shown.
-					if (!(total >= 1.0 && !isSecDec && fullDecimalsIfSecs)) 
+					if (!(total >= MILLI10TH_TICKS && !isSecDec && fullDecimalsIfSecs)) 
 					{
 						timeString += isHii ? "" : isPerfCounterSupported 
 							? (!isSecDec && fullDecimalsIfSecs ? "0000" : "") + SECS
@@ -612,14 +612,14 @@ namespace JalteNor
 					isSecDec = true;
 				}
 				// milliseconds
-				if (total >= 1.0)
+				if (total >= MILLI10TH_TICKS)
 				{
 					int iMillisecs = (int)(total/MILLISEC_TICKS);
 					timeString += iMillisecs.ToString(isSecDec ? "000" : "0");
 					total -= iMillisecs * MILLISEC_TICKS;
 					if (!isPerfCounterSupported) timeString += isSecDec ? SECS : MSECS;
 					else
-						timeString += total >= 1 ? (isSecDec ? "" : ".") + ((int)total).ToString("0") + (isSecDec ? SECS : MSECS)
+						timeString += total >= MILLI10TH_TICKS ? (isSecDec ? "" : ".") + ((int)total).ToString("0") + (isSecDec ? SECS : MSECS)
 							: (isSecDec ? "0" : ".0") + (isSecDec ? SECS : MSECS);
 				}
 
