@@ -540,7 +540,7 @@ namespace JalteNor
 				double total = elapsed10thMilliSecTicks;  // use doubles for the division operation
 				string timeString = "";
 				bool isSecDec = false;
-				bool isHii = false;
+				bool isHourFormat = false;
 
 				// Note:  To reduce code we'll cascade getting to the smallest part.
 				// weeks
@@ -562,7 +562,7 @@ namespace JalteNor
 				// hours
 				if (total >= HOUR_TICKS)
 				{
-					isHii = true;
+					isHourFormat = true;
 					int iHours = (int)(total/HOUR_TICKS);
 					timeString += iHours.ToString("00") 
 						+ ":";
@@ -581,13 +581,13 @@ namespace JalteNor
 				if (total >= MINUTE_TICKS)
 				{
 					int iMins = (int)(total/MINUTE_TICKS);
-					timeString += iMins.ToString(isSecDec && isHii ? "00" : "0") // mm
-						+ (isSecDec && isHii ? ":" : MINS + " ");
+					timeString += iMins.ToString(isSecDec && isHourFormat ? "00" : "0") // mm
+						+ (isSecDec && isHourFormat ? ":" : MINS + " ");
 					total -= iMins*MINUTE_TICKS;
 					if (total < SECOND_TICKS) 
 					{
-						timeString += (isSecDec && isHii ? "00" : "0")
-						+ (isHii ? "" : SECS);
+						timeString += (isSecDec && isHourFormat ? "00" : "0")
+						+ (isHourFormat ? "" : SECS);
 						return timeString;
 					}
 					isSecDec = true;
@@ -596,7 +596,7 @@ namespace JalteNor
 				if (total >= SECOND_TICKS)
 				{
 					int iSecs = (int)(total/SECOND_TICKS);
-					timeString += iSecs.ToString(isSecDec && isHii ? "00" : "0")
+					timeString += iSecs.ToString(isSecDec && isHourFormat ? "00" : "0")
 						+ (!isSecDec && fullDecimalsIfSecs ? "." : "");
 					total -= iSecs*SECOND_TICKS;
 					// Fractional seconds are shown only when fullDecimalsIfSecs is set and no
@@ -604,7 +604,7 @@ namespace JalteNor
 					// nothing when hours are shown.
 					if (!(total >= MILLI10TH_TICKS && !isSecDec && fullDecimalsIfSecs)) 
 					{
-						timeString += isHii ? "" : isPerfCounterSupported 
+						timeString += isHourFormat ? "" : isPerfCounterSupported 
 							? (!isSecDec && fullDecimalsIfSecs ? "0000" : "") + SECS
 							: (!isSecDec && fullDecimalsIfSecs ? "000" : "") + SECS;
 						return timeString;
