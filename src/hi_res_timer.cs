@@ -794,7 +794,7 @@ namespace JalteNor
 				if (retObj.Length > maxLength) 
 				{
 					// Type names that are too long keep their end, so the class name stays
-					// visible. Data strings at 747 keep their start instead, and both are marked
+					// visible. Data strings keep their start instead, and both are marked
 					// with "...".
 					retObj = retObj.Substring(retObj.Length - (maxLength - 3));
 					retObj = "..." + retObj;
