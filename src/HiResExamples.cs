@@ -142,10 +142,10 @@ namespace JalteNor
 
 						// With no caller-supplied total, 1000 cycles is assumed, so a percentage
 						// and a remaining-time estimate exist from the first report.
-						long result		= hiResArgs.IsUsingTotal ? hiResArgs.TotalCount : 1000;
+						long expectedTotal	= hiResArgs.IsUsingTotal ? hiResArgs.TotalCount : 1000;
 						// A copy is passed so the UI thread never reads the instance this loop
 						// keeps mutating.
-						worker.ReportProgress(hiResArgs.InitTotalCount(result), HiResEventArgs.CopyOfHiResEventArgs(hiResArgs));
+						worker.ReportProgress(hiResArgs.InitTotalCount(expectedTotal), HiResEventArgs.CopyOfHiResEventArgs(hiResArgs));
 
 						// Both checks are needed: the worker's flag reflects Stop and
 						// cancellation, while the args flag reflects state carried inside
@@ -178,7 +178,7 @@ namespace JalteNor
 
 							// After 100 cycles an estimated total is re-initialised from the same
 							// base, refining the remaining-time figure.
-							if (!hiResArgs.IsUsingTotal && result > 0 && hiResArgs.CycleCount >= 100)	hiResArgs.InitTotalCount(result); // re-estimate the expected task duration
+							if (!hiResArgs.IsUsingTotal && expectedTotal > 0 && hiResArgs.CycleCount >= 100)	hiResArgs.InitTotalCount(expectedTotal); // re-estimate the expected task duration
 						}
 					}
 					catch (Exception eg)
