@@ -90,7 +90,7 @@ namespace JalteNor
 
 				// The boxed 33 is read by the DoWork branch as the sleep in milliseconds for each
 				// cycle.
-				HiResEventArgs e1		= new HiResEventArgs((object)33);
+				HiResEventArgs e1		= new HiResEventArgs(33);
 				hiResWorker.Start(e1);
 			}
 			else if (hiResWorker == null)									Debug.Print("Not Available");
