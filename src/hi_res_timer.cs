@@ -506,7 +506,7 @@ namespace JalteNor
 		/// </summary>
 		/// <param name="elapsedTimeSpan">The TimeSpan to convert to a readable string</param>
 		/// <returns>The generated readable string.</returns>
-		/// <remarks>Since TimeString() is not reentrant, it is wrapped in a lock.</remarks>
+		/// <remarks>Since ElapsedTimeString() is not reentrant, it is wrapped in a lock.</remarks>
 		public string ElapsedTimeString(TimeSpan elapsedTimeSpan)
 		{
 			return ElapsedTimeString(elapsedTimeSpan, false);
